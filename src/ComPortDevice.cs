@@ -60,7 +60,14 @@ namespace RgbCubeDemoApp
         private byte[] ReadAnswerAfterCommand(byte expectedOpcode, int amountToRead)
         {
             byte[] buffer = new byte[amountToRead + 5];
-            serialPort.Read(buffer, 0, amountToRead + 5);
+            int received = 0;
+            // A read may return only part of the reply, and each ENQ on the wire is followed by one
+            // more byte than the reply holds, so reading goes on until all of it has arrived.
+            while (received < buffer.Length)
+            {
+                received += serialPort.Read(buffer, received, buffer.Length - received);
+                Array.Resize(ref buffer, amountToRead + 5 + buffer.Take(received).Count(b => b == ENQ));
+            }
             // Returns an empty array when the reply does not start with STX or echoes a different
             // opcode.
             if (buffer[0] == STX)

@@ -81,11 +81,14 @@ namespace RgbCubeDemoApp
         public void Stop()
         {
             // Shows the state reached so far, both when stopped early and when the timer has
-            // already ended the run itself.
-            if (this.viewTimer.Enabled == true)
-                this.viewTimer.Stop();
+            // already ended the run itself. The lock waits for a tick that is still running.
+            lock (this.ledsOn)
+            {
+                if (this.viewTimer.Enabled == true)
+                    this.viewTimer.Stop();
 
-            this.ShowResult();
+                this.ShowResult();
+            }
         }
 
         /// <summary>
@@ -333,35 +336,42 @@ namespace RgbCubeDemoApp
         /// </summary>
         private void ViewTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            if (this.ledOnCounter < this.maxLeds && this.isBingo < this.totalBingos)
+            // One tick at a time, never beside Stop; a tick that comes after Stop does nothing.
+            lock (this.ledsOn)
             {
-                LedCoordinate nextLedCoordinate = this.leds[this.ledOnCounter];
-                // Marked before the checks, so the new LED counts as lit in its own lines.
-                this.ledsOn[nextLedCoordinate.X, nextLedCoordinate.Y, nextLedCoordinate.Z] = 1;
+                if (this.viewTimer.Enabled == false)
+                    return;
 
-                byte[] para = new byte[6];
-                para[0] = (byte)nextLedCoordinate.X;
-                para[1] = (byte)nextLedCoordinate.Y;
-                para[2] = (byte)nextLedCoordinate.Z;
-                para[3] = (byte)nextLedCoordinate.R;
-                para[4] = (byte)nextLedCoordinate.G;
-                para[5] = (byte)nextLedCoordinate.B;
+                if (this.ledOnCounter < this.maxLeds && this.isBingo < this.totalBingos)
+                {
+                    LedCoordinate nextLedCoordinate = this.leds[this.ledOnCounter];
+                    // Marked before the checks, so the new LED counts as lit in its own lines.
+                    this.ledsOn[nextLedCoordinate.X, nextLedCoordinate.Y, nextLedCoordinate.Z] = 1;
 
-                // 'S' sets a single LED: x, y, z, then R, G, B.
-                this.device.SendCommandToDevice(Convert.ToByte('S'), para, 10);
+                    byte[] para = new byte[6];
+                    para[0] = (byte)nextLedCoordinate.X;
+                    para[1] = (byte)nextLedCoordinate.Y;
+                    para[2] = (byte)nextLedCoordinate.Z;
+                    para[3] = (byte)nextLedCoordinate.R;
+                    para[4] = (byte)nextLedCoordinate.G;
+                    para[5] = (byte)nextLedCoordinate.B;
 
-                this.isBingo += CheckForBingo(this.ledsOn, nextLedCoordinate);
-                this.isBingo += CheckForDiagonalBingo(this.ledsOn, nextLedCoordinate);
-                this.isBingo += CheckForCrossoverDiagonalBingo(this.ledsOn, nextLedCoordinate);
-                // Incremented last, so it equals the number of LEDs lit when the result is
-                // printed.
-                this.ledOnCounter++;
-            }
-            else
-            {
-                // Once a limit is reached, the next tick shows the result and ends the run.
-                this.ShowResult();
-                this.viewTimer.Stop();
+                    // 'S' sets a single LED: x, y, z, then R, G, B.
+                    this.device.SendCommandToDevice(Convert.ToByte('S'), para, 10);
+
+                    this.isBingo += CheckForBingo(this.ledsOn, nextLedCoordinate);
+                    this.isBingo += CheckForDiagonalBingo(this.ledsOn, nextLedCoordinate);
+                    this.isBingo += CheckForCrossoverDiagonalBingo(this.ledsOn, nextLedCoordinate);
+                    // Incremented last, so it equals the number of LEDs lit when the result is
+                    // printed.
+                    this.ledOnCounter++;
+                }
+                else
+                {
+                    // Once a limit is reached, the next tick shows the result and ends the run.
+                    this.ShowResult();
+                    this.viewTimer.Stop();
+                }
             }
         }
     }

@@ -63,34 +63,45 @@ namespace RgbCubeDemoApp
 
         public void Stop()
         {
-            this.viewTimer.Stop();
+            // The lock waits for a tick that is still running.
+            lock (this.recentlyUsedColors)
+            {
+                this.viewTimer.Stop();
+            }
         }
 
         private void ViewTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            this.recentlyUsedColors.Insert(0, this.GetNextColor());
-            // Dropping the oldest colour keeps the length at 14.
-            this.recentlyUsedColors.RemoveAt(this.recentlyUsedColors.Count - 1);
-
-            List<byte> buffer = new List<byte>(Capacity);
-            for (int x = 0; x < AmountOfLedsEachSide; x++)
+            // One tick at a time; a tick that comes after Stop does nothing.
+            lock (this.recentlyUsedColors)
             {
-                for (int y = 0; y < AmountOfLedsEachSide; y++)
-                {
-                    for (int z = 0; z < AmountOfLedsEachSide; z++)
-                    {
-                        // Example: start (0, 0, 0) and LED (2, 1, 4) → distance 7.
-                        int offset = Math.Abs(StartX - x) + Math.Abs(StartY - y) + Math.Abs(StartZ - z);
-                        Color ledColor = this.recentlyUsedColors[offset];
+                if (this.viewTimer.Enabled == false)
+                    return;
 
-                        buffer.Add(ledColor.R);
-                        buffer.Add(ledColor.G);
-                        buffer.Add(ledColor.B);
+                this.recentlyUsedColors.Insert(0, this.GetNextColor());
+                // Dropping the oldest colour keeps the length at 14.
+                this.recentlyUsedColors.RemoveAt(this.recentlyUsedColors.Count - 1);
+
+                List<byte> buffer = new List<byte>(Capacity);
+                for (int x = 0; x < AmountOfLedsEachSide; x++)
+                {
+                    for (int y = 0; y < AmountOfLedsEachSide; y++)
+                    {
+                        for (int z = 0; z < AmountOfLedsEachSide; z++)
+                        {
+                            // Example: start (0, 0, 0) and LED (2, 1, 4) → distance 7.
+                            int offset = Math.Abs(StartX - x) + Math.Abs(StartY - y) + Math.Abs(StartZ - z);
+                            Color ledColor = this.recentlyUsedColors[offset];
+
+                            buffer.Add(ledColor.R);
+                            buffer.Add(ledColor.G);
+                            buffer.Add(ledColor.B);
+                        }
                     }
                 }
-            }
 
-            this.device.SendCommandToDevice(Convert.ToByte('G'), buffer.ToArray(), 10);
+                this.device.SendCommandToDevice(Convert.ToByte('G'), buffer.ToArray(), 10);
+            }
         }
 
         private Color GetNextColor()

@@ -42,12 +42,23 @@ namespace RgbCubeDemoApp
 
         public void Stop()
         {
-            viewTimer.Stop();
+            // The lock waits for a tick that is still running.
+            lock (coordinateQueue)
+            {
+                viewTimer.Stop();
+            }
         }
 
         private void ViewTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            ShowLedSnakeMain();
+            // One tick at a time; a tick that comes after Stop does nothing.
+            lock (coordinateQueue)
+            {
+                if (viewTimer.Enabled)
+                {
+                    ShowLedSnakeMain();
+                }
+            }
         }
 
         private void ShowLedSnakeInit()

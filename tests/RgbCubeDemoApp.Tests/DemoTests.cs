@@ -69,8 +69,6 @@ namespace RgbCubeDemoApp.Tests
             gradient.Start();
             Assert.True(SpinWait.SpinUntil(() => Count(cube, 'G') >= 3, 5000));
             gradient.Stop();
-            // A tick that was already running still finishes.
-            Thread.Sleep(200);
 
             List<byte[]> colours = new List<byte[]> { Red, Green, Blue };
             int newest = colours.FindIndex(colour => colour.SequenceEqual(Led(cube, Index(2, 2, 2))));
@@ -89,7 +87,6 @@ namespace RgbCubeDemoApp.Tests
             snake.Start();
             Thread.Sleep(1000);
             snake.Stop();
-            Thread.Sleep(200);
 
             byte[][] frames = cube.Frames.ToArray();
             Assert.Equal(new byte[] { (byte)'G' }.Concat(new byte[375]), frames[0]);
