@@ -41,10 +41,10 @@ namespace RgbCubeDemoApp
         {
             get
             {
-                byte[] moSValue = new byte[2];
-                moSValue[0] = (byte)((this.crcValue >> 8) & 0xFF);
-                moSValue[1] = (byte)(this.crcValue & 0xFF);
-                return moSValue;
+                byte[] crcBytes = new byte[2];
+                crcBytes[0] = (byte)((this.crcValue >> 8) & 0xFF);
+                crcBytes[1] = (byte)(this.crcValue & 0xFF);
+                return crcBytes;
             }
         }
 
