@@ -23,7 +23,7 @@ namespace RgbCubeDemoApp
         /// Number of completed lines so far. One LED can finish several lines at once, so this may
         /// end above totalBingos.
         /// </summary>
-        private int isBingo = 0;
+        private int bingoCounter = 0;
         /// <summary>
         /// Must be at most 125. Each LED is in leds exactly once, and leds[ledOnCounter] is read
         /// while ledOnCounter &lt; maxLeds.
@@ -296,7 +296,7 @@ namespace RgbCubeDemoApp
         {
             byte[] buffer = new byte[375];
             Console.WriteLine();
-            Console.WriteLine("Anzahl der benötigten LEDs für {0} Bingos: {1}", this.isBingo, this.ledOnCounter);
+            Console.WriteLine("Anzahl der benötigten LEDs für {0} Bingos: {1}", this.bingoCounter, this.ledOnCounter);
             for (int x = 0; x < 5; x++)
             {
                 for (int y = 0; y < 5; y++)
@@ -342,7 +342,7 @@ namespace RgbCubeDemoApp
                 if (this.viewTimer.Enabled == false)
                     return;
 
-                if (this.ledOnCounter < this.maxLeds && this.isBingo < this.totalBingos)
+                if (this.ledOnCounter < this.maxLeds && this.bingoCounter < this.totalBingos)
                 {
                     LedCoordinate nextLedCoordinate = this.leds[this.ledOnCounter];
                     // Marked before the checks, so the new LED counts as lit in its own lines.
@@ -359,9 +359,9 @@ namespace RgbCubeDemoApp
                     // 'S' sets a single LED: x, y, z, then R, G, B.
                     this.device.SendCommandToDevice(Convert.ToByte('S'), para, 10);
 
-                    this.isBingo += CheckForBingo(this.ledsOn, nextLedCoordinate);
-                    this.isBingo += CheckForDiagonalBingo(this.ledsOn, nextLedCoordinate);
-                    this.isBingo += CheckForCrossoverDiagonalBingo(this.ledsOn, nextLedCoordinate);
+                    this.bingoCounter += CheckForBingo(this.ledsOn, nextLedCoordinate);
+                    this.bingoCounter += CheckForDiagonalBingo(this.ledsOn, nextLedCoordinate);
+                    this.bingoCounter += CheckForCrossoverDiagonalBingo(this.ledsOn, nextLedCoordinate);
                     // Incremented last, so it equals the number of LEDs lit when the result is
                     // printed.
                     this.ledOnCounter++;
