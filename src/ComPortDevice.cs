@@ -30,8 +30,8 @@ namespace RgbCubeDemoApp
             byte[] lenByteArray = new byte[2];
             // Length of opcode plus parameters before escaping. Example: 'G' plus 375 bytes = 376
             // → 0x01, 0x78.
-            lenByteArray[0] = (byte)((telegram.ToArray().Length & 0xFF00) >> 8);
-            lenByteArray[1] = (byte)(telegram.ToArray().Length & 0x00FF);
+            lenByteArray[0] = (byte)((telegram.Count & 0xFF00) >> 8);
+            lenByteArray[1] = (byte)(telegram.Count & 0x00FF);
 
             lenByteArray = EnqSpecialBytes(lenByteArray);
             telegram = new List<byte>(EnqSpecialBytes(telegram.ToArray()));
@@ -49,12 +49,10 @@ namespace RgbCubeDemoApp
             data2write.AddRange(telegram);
             data2write.AddRange(EnqSpecialBytes(crc.CrcBytes));
 
-            int writeCounter = data2write.Count;
-            serialPort.Write(data2write.ToArray(), 0, writeCounter);
+            serialPort.Write(data2write.ToArray(), 0, data2write.Count);
 
             // Waits for the reply before returning.
-            byte[] answer = this.ReadAnswerAfterCommand(opcode, amountToRead);
-            return answer;
+            return this.ReadAnswerAfterCommand(opcode, amountToRead);
         }
 
         private byte[] ReadAnswerAfterCommand(byte expectedOpcode, int amountToRead)

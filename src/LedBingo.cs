@@ -49,8 +49,7 @@ namespace RgbCubeDemoApp
                 {
                     for (int z = 0; z < 5; z++)
                     {
-                        LedCoordinate ledCoordinate = new LedCoordinate(x, y, z, 255, 255, 255);
-                        this.leds[i] = ledCoordinate;
+                        this.leds[i] = new LedCoordinate(x, y, z, 255, 255, 255);
                         i++;
                     }
                 }

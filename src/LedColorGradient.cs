@@ -137,7 +137,7 @@ namespace RgbCubeDemoApp
                     h = h / 60;
 
                 int i = (int)Math.Truncate(h);
-                double f = h - (double)i;
+                double f = h - i;
                 double p = v * (1 - s);
                 double q = v * (1 - (s * f));
                 double t = v * (1 - (s * (1 - f)));

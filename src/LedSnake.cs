@@ -212,7 +212,7 @@ namespace RgbCubeDemoApp
 
             // With s and v in 0..1 each channel stays within 0..255; the cast truncates, so 0.5
             // becomes 127.
-            return Color.FromArgb(255, (int)(byte)(r * 255.0), (int)(byte)(g * 255.0), (int)(byte)(b * 255.0));
+            return Color.FromArgb(255, (byte)(r * 255.0), (byte)(g * 255.0), (byte)(b * 255.0));
         }
     }
 }
